@@ -71,7 +71,7 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet {
         /// <summary>
         /// Read KeyLock
         /// </summary>
-        private void ReadKeyLock() {
+        internal void ReadKeyLock() {
             try {
                 if (!KeyLock.ReadKeyLock()) {
                     string msg = Program._ResourceManager.GetString("DeviceDisconnectMsg");
