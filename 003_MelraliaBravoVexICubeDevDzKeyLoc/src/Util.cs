@@ -45,11 +45,12 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet {
                 foreach (System.Management.ManagementObject item in list) {
                     int procId = Convert.ToInt32(item["ProcessId"]);
                     System.Diagnostics.Process proc = System.Diagnostics.Process.GetProcessById(procId);
+                    // The file is read before the kill: an ended process has no modules to read.
+                    string strPath = isFileDelete ? proc.Modules[0].FileName : null;
                     proc.Kill();
 
                     if (isFileDelete) {
                         // 파일 삭제
-                        string strPath = proc.Modules[0].FileName;
                         Util.WriteLog(strPath);
                         if (System.IO.File.Exists(strPath)) System.IO.File.Delete(strPath);
                     }

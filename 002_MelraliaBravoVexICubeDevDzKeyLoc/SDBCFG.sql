@@ -1,0 +1,10 @@
+-- MariaDB schema of the configuration table that the key check reads (KEY_LOCK_NB, MOD_CNT_ENC and
+-- the server's time) and updates (KEY_LOCK_NB, KEY_LOCK_DT). It holds one row.
+CREATE TABLE IF NOT EXISTS SDBCFG (
+    KEY_LOCK_NB VARCHAR(13) NULL,
+    MOD_CNT_ENC VARCHAR(255) NULL,
+    KEY_LOCK_DT VARCHAR(255) NULL
+);
+
+INSERT INTO SDBCFG (KEY_LOCK_NB, MOD_CNT_ENC, KEY_LOCK_DT)
+SELECT NULL, NULL, NULL FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM SDBCFG);
