@@ -113,10 +113,17 @@ namespace Tests
             string message = null;
             Thread reader = new Thread(() =>
             {
-                using (KeyCheck.NamedPipe server = KeyCheck.NamedPipe.CreateServer("DzkeyLockDotNet", KeyCheck.PipeDirection.PIPE_ACCESS_DUPLEX))
+                try
                 {
-                    server.WaitForConnection();
-                    message = server.ReadString();
+                    using (KeyCheck.NamedPipe server = KeyCheck.NamedPipe.CreateServer("DzkeyLockDotNet", KeyCheck.PipeDirection.PIPE_ACCESS_DUPLEX))
+                    {
+                        server.WaitForConnection();
+                        message = server.ReadString();
+                    }
+                }
+                catch (IOException e)
+                {
+                    message = e.Message;
                 }
             });
             reader.Start();

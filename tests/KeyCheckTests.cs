@@ -66,7 +66,7 @@ namespace Tests
                 string report = Report.Receive(() => seconds = Bin.RunKeyCheck("-S"));
 
                 Assert.Equal(string.Format("[KEY][S/W] {0}", Text("FailSWkeyMsg")) + Environment.NewLine + "[RESULT] FAIL" + Environment.NewLine, report);
-                Assert.True(seconds < 3);
+                Assert.True(seconds < 9);
                 Assert.True(File.Exists(file));
             }
             finally

@@ -36,8 +36,10 @@ namespace Tests
         public void Dispose()
         {
             Ui.Run(() => Form.Close());
-            // the closed window's pipe listener takes one more message, then ends
+            // the closed window's pipe listener takes one more message, then ends and lets the
+            // pipe go
             KeyCheck.Util.SendMessage(string.Empty);
+            System.Threading.Thread.Sleep(1000);
         }
     }
 
