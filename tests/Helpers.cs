@@ -104,6 +104,99 @@ namespace Tests
     }
 
     /// <summary>
+    /// The services as the README starts them: mono-service, its default lock file holding the
+    /// process id.
+    /// </summary>
+    static class Services
+    {
+        public const string Main = "DzKeyLockDotNetService";
+        public const string Update = "DzKeyLockDotNetUpdateService";
+
+        /// <summary>
+        /// The process id in the service's lock file, 0 while it has none.
+        /// </summary>
+        public static int Id(string name)
+        {
+            string lockFile = Path.Combine(Path.GetTempPath(), name + ".exe.lock");
+            int id;
+            try
+            {
+                return int.TryParse(File.ReadAllText(lockFile).Trim(), out id) ? id : 0;
+            }
+            catch (IOException)
+            {
+                return 0;
+            }
+        }
+
+        public static bool WaitFor(Func<bool> condition)
+        {
+            for (Stopwatch watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 20000; Thread.Sleep(100))
+            {
+                if (condition())
+                    return true;
+            }
+            return false;
+        }
+
+        public static void Signal(int id, string signal)
+        {
+            using (Process kill = Process.Start("kill", string.Format("-{0} {1}", signal, id)))
+                kill.WaitForExit();
+        }
+
+        /// <summary>
+        /// Whether a service logs its start after the log's mark; mono-service writes the lock file
+        /// before it takes signals, and a signal before then ends the service with its lock file left.
+        /// </summary>
+        public static bool Started(int mark)
+        {
+            return WaitFor(() => Bin.Log().Substring(mark).Contains("service is started."));
+        }
+
+        public static int Start(string name)
+        {
+            int mark = Bin.Log().Length;
+            using (Process launcher = Bin.Start("mono-service", string.Format("-d:{0} {1}.exe", Bin.Folder, name)))
+                launcher.WaitForExit();
+            Assert.True(Started(mark));
+            return Id(name);
+        }
+
+        /// <summary>
+        /// Whether a process runs whose command line matches the pattern.
+        /// </summary>
+        public static bool Runs(string pattern)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("pgrep", "-f " + pattern);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            using (Process pgrep = Process.Start(info))
+            {
+                pgrep.StandardOutput.ReadToEnd();
+                pgrep.WaitForExit();
+                return pgrep.ExitCode == 0;
+            }
+        }
+
+        /// <summary>
+        /// Stops both services, and the key check and the window that they started.
+        /// </summary>
+        public static void StopAll()
+        {
+            foreach (string name in new[] { Main, Update })
+            {
+                if (Id(name) != 0)
+                    Signal(Id(name), "TERM");
+                Assert.True(WaitFor(() => Id(name) == 0));
+            }
+            using (Process kill = Process.Start("pkill", "-f \"DzKeyLockDotNet(Console)?[.]exe\""))
+                kill.WaitForExit();
+            Assert.True(WaitFor(() => !Runs("DzKeyLockDotNet(Console)?[.]exe")));
+        }
+    }
+
+    /// <summary>
     /// Reads what the key check reports over its pipe, as the window does.
     /// </summary>
     static class Report
@@ -270,9 +363,9 @@ namespace Tests
         }
 
         /// <summary>
-        /// Serves a zip of the given entries (name, text, ...) at the URL's path.
+        /// Serves a zip of the given entries (name, text or bytes, ...) at the URL's path.
         /// </summary>
-        public void PutZip(string url, DateTime date, params string[] entries)
+        public void PutZip(string url, DateTime date, params object[] entries)
         {
             string file = Path.Combine(Folder, new Uri(url).AbsolutePath.TrimStart('/'));
             Directory.CreateDirectory(Path.GetDirectoryName(file));
@@ -280,8 +373,8 @@ namespace Tests
             {
                 for (int i = 0; i < entries.Length; i += 2)
                 {
-                    zip.PutNextEntry(new ZipEntry(entries[i]));
-                    byte[] bytes = Encoding.UTF8.GetBytes(entries[i + 1]);
+                    zip.PutNextEntry(new ZipEntry((string)entries[i]));
+                    byte[] bytes = entries[i + 1] as byte[] ?? Encoding.UTF8.GetBytes((string)entries[i + 1]);
                     zip.Write(bytes, 0, bytes.Length);
                 }
             }

@@ -17,14 +17,7 @@ namespace Tests
 {
     public class ServiceTests
     {
-        private const string NotImplemented = "The method or operation is not implemented.";
         private const string UpdateServiceZip = "http://update.example/dzupdate/packages/FixedFolder\\67\\KeyManager/DzKeyLockDotNetUpdateService.exe.zip";
-
-        private static void Signal(Process process, string signal)
-        {
-            using (Process kill = Process.Start("kill", string.Format("-{0} {1}", signal, process.Id)))
-                kill.WaitForExit();
-        }
 
         [Fact]
         public void TheServiceRunsTheKeyCheckAtStartAndLogsItsStartAndStop()
@@ -37,7 +30,7 @@ namespace Tests
                 Assert.Equal(4, Bin.Count(report, "[KEY] DKZ_IsConnected"));
                 Assert.EndsWith("[RESULT] FAIL" + Environment.NewLine, report);
 
-                Signal(host, "TERM");
+                Services.Signal(host.Id, "TERM");
                 Assert.True(host.WaitForExit(20000));
             });
 
@@ -46,29 +39,64 @@ namespace Tests
         }
 
         [Fact]
-        public void TheDailyCheckAsksTheUpdateServerWhetherTheUpdateServiceIsCurrent()
+        public void APausedServiceStopsItsTimerAndAContinuedOneRunsTheKeyCheckAgain()
+        {
+            try
+            {
+                int id = 0;
+                Report.Receive(() => id = Services.Start(Services.Main));
+                int mark = Bin.Log().Length;
+
+                Services.Signal(id, "USR1");
+                Assert.True(Services.WaitFor(() => Bin.Log().Substring(mark).Contains("The service is stopped.")));
+                string report = Report.Receive(() => Services.Signal(id, "USR2"));
+
+                Assert.Equal(4, Bin.Count(report, "[KEY] DKZ_IsConnected"));
+                Assert.Contains("The service is started.", Bin.Log().Substring(mark));
+                Assert.Equal(id, Services.Id(Services.Main));
+            }
+            finally
+            {
+                Services.StopAll();
+            }
+        }
+
+        [Fact]
+        public void TheDailyCheckReplacesAnOlderUpdateServiceAndRunsItAgain()
         {
             string exe = Path.Combine(Bin.Folder, "DzKeyLockDotNetUpdateService.exe");
             Service.DzKeyLockDotNetService service = new Service.DzKeyLockDotNetService();
             using (UpdateServer server = new UpdateServer())
             {
-                server.PutZip(UpdateServiceZip, DateTime.Now.AddDays(-1), "DzKeyLockDotNetUpdateService.exe", "new");
+                // a copy of the built exe, so that it can start
+                server.PutZip(UpdateServiceZip, DateTime.Now.AddDays(-1), "DzKeyLockDotNetUpdateService.exe", File.ReadAllBytes(exe));
                 try
                 {
-                    // older than the server's: an update is due, and the service must be stopped
-                    // first, which Mono's ServiceController cannot do
-                    File.SetLastWriteTime(exe, DateTime.Now.AddDays(-2));
-                    Assert.Contains(NotImplemented, Bin.LogOf(() => Bin.Call(service, "UpdateService")));
-
                     File.SetLastWriteTime(exe, DateTime.Now);
                     Assert.Equal(string.Empty, Bin.LogOf(() => Bin.Call(service, "UpdateService")));
+
+                    // older than the server's: the running update service is stopped, replaced and started again
+                    int id = Services.Start(Services.Update);
+                    File.SetLastWriteTime(exe, DateTime.Now.AddDays(-2));
+                    int mark = Bin.Log().Length;
+                    Bin.Call(service, "UpdateService");
+
+                    Assert.True(Services.Started(mark));
+                    string logged = Bin.Log().Substring(mark);
+                    Assert.Contains("The update Service is stopped.", logged);
+                    Assert.Contains("DzKeyLockDotNetUpdateService.exe is Updated.", logged);
+                    Assert.True(File.GetLastWriteTime(exe) > DateTime.Now.AddMinutes(-1));
+                    Assert.False(File.Exists(exe + ".zip"));
+                    Assert.NotEqual(0, Services.Id(Services.Update));
+                    Assert.NotEqual(id, Services.Id(Services.Update));
                 }
                 finally
                 {
                     File.SetLastWriteTime(exe, DateTime.Now);
+                    Services.StopAll();
                 }
                 Assert.Equal(2, Bin.Count(server.Requests, "\"HEAD http://update.example/dzupdate/packages/FixedFolder/67/KeyManager/DzKeyLockDotNetUpdateService.exe.zip"));
-                Assert.DoesNotContain("\"GET ", server.Requests);
+                Assert.Equal(1, Bin.Count(server.Requests, "\"GET "));
             }
         }
 
@@ -134,22 +162,33 @@ namespace Tests
         }
 
         [Fact]
-        public void EachInstallerRegistersAnAutomaticServiceAndStartsItAfterInstall()
+        public void EachInstallerRegistersAnAutomaticServiceStartsItAfterInstallAndStopsItBeforeUninstall()
         {
             Installer[] installers = { new Service.ProjectInstaller(), new Update.ProjectInstaller() };
-            string[] names = { "DzKeyLockDotNetService", "DzKeyLockDotNetUpdateService" };
+            string[] names = { Services.Main, Services.Update };
 
-            for (int i = 0; i < installers.Length; i++)
+            try
             {
-                ServiceInstaller serviceInstaller = installers[i].Installers.OfType<ServiceInstaller>().Single();
-                Assert.Equal(names[i], serviceInstaller.ServiceName);
-                Assert.Equal(ServiceStartMode.Automatic, serviceInstaller.StartType);
-                Assert.Equal(ServiceAccount.LocalSystem, installers[i].Installers.OfType<ServiceProcessInstaller>().Single().Account);
+                for (int i = 0; i < installers.Length; i++)
+                {
+                    ServiceInstaller serviceInstaller = installers[i].Installers.OfType<ServiceInstaller>().Single();
+                    Assert.Equal(names[i], serviceInstaller.ServiceName);
+                    Assert.Equal(ServiceStartMode.Automatic, serviceInstaller.StartType);
+                    Assert.Equal(ServiceAccount.LocalSystem, installers[i].Installers.OfType<ServiceProcessInstaller>().Single().Account);
 
-                // after install the service is started, before uninstall stopped: both go to the
-                // service control manager, which Mono has not
-                Assert.Throws<NotImplementedException>(() => Bin.Call(installers[i], "OnAfterInstall", new Hashtable()));
-                Assert.Throws<NotImplementedException>(() => Bin.Call(installers[i], "OnBeforeUninstall", new Hashtable()));
+                    int mark = Bin.Log().Length;
+                    Bin.Call(installers[i], "OnAfterInstall", new Hashtable());
+                    Assert.True(Services.Started(mark));
+                    Assert.NotEqual(0, Services.Id(names[i]));
+
+                    Bin.Call(installers[i], "OnBeforeUninstall", new Hashtable());
+                    string name = names[i];
+                    Assert.True(Services.WaitFor(() => Services.Id(name) == 0));
+                }
+            }
+            finally
+            {
+                Services.StopAll();
             }
         }
     }

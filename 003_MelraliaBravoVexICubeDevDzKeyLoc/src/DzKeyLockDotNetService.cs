@@ -230,6 +230,7 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet {
         private void InitializeComponent() {
             this.components = new System.ComponentModel.Container();
             this.ServiceName = "Service1";
+            this.CanPauseAndContinue = true;
         }
     }
 }

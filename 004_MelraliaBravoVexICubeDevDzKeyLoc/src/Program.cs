@@ -281,6 +281,7 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet
         {
             this.components = new System.ComponentModel.Container();
             this.ServiceName = "Service1";
+            this.CanPauseAndContinue = true;
         }
     }
 }
