@@ -71,6 +71,16 @@ namespace Tests
             return watch.Elapsed.TotalSeconds;
         }
 
+        public static bool WaitFor(Func<bool> condition, int timeoutMs = 20000)
+        {
+            for (Stopwatch watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < timeoutMs; Thread.Sleep(100))
+            {
+                if (condition())
+                    return true;
+            }
+            return false;
+        }
+
         public static void SetRegistry(string key, string name, object value)
         {
             using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(key))
@@ -129,16 +139,6 @@ namespace Tests
             }
         }
 
-        public static bool WaitFor(Func<bool> condition)
-        {
-            for (Stopwatch watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 20000; Thread.Sleep(100))
-            {
-                if (condition())
-                    return true;
-            }
-            return false;
-        }
-
         public static void Signal(int id, string signal)
         {
             using (Process kill = Process.Start("kill", string.Format("-{0} {1}", signal, id)))
@@ -151,7 +151,7 @@ namespace Tests
         /// </summary>
         public static bool Started(int mark)
         {
-            return WaitFor(() => Bin.Log().Substring(mark).Contains("service is started."));
+            return Bin.WaitFor(() => Bin.Log().Substring(mark).Contains("service is started."));
         }
 
         public static int Start(string name)
@@ -188,11 +188,11 @@ namespace Tests
             {
                 if (Id(name) != 0)
                     Signal(Id(name), "TERM");
-                Assert.True(WaitFor(() => Id(name) == 0));
+                Assert.True(Bin.WaitFor(() => Id(name) == 0));
             }
             using (Process kill = Process.Start("pkill", "-f \"DzKeyLockDotNet(Console)?[.]exe\""))
                 kill.WaitForExit();
-            Assert.True(WaitFor(() => !Runs("DzKeyLockDotNet(Console)?[.]exe")));
+            Assert.True(Bin.WaitFor(() => !Runs("DzKeyLockDotNet(Console)?[.]exe")));
         }
     }
 
@@ -272,12 +272,7 @@ namespace Tests
 
         public static bool WaitFor(Func<bool> condition, int timeoutMs = 15000)
         {
-            for (Stopwatch watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < timeoutMs; Thread.Sleep(100))
-            {
-                if (Run(condition))
-                    return true;
-            }
-            return false;
+            return Bin.WaitFor(() => Run(condition), timeoutMs);
         }
 
         public static T OpenForm<T>() where T : Form

@@ -48,7 +48,7 @@ namespace Tests
                 int mark = Bin.Log().Length;
 
                 Services.Signal(id, "USR1");
-                Assert.True(Services.WaitFor(() => Bin.Log().Substring(mark).Contains("The service is stopped.")));
+                Assert.True(Bin.WaitFor(() => Bin.Log().Substring(mark).Contains("The service is stopped.")));
                 string report = Report.Receive(() => Services.Signal(id, "USR2"));
 
                 Assert.Equal(4, Bin.Count(report, "[KEY] DKZ_IsConnected"));
@@ -183,7 +183,7 @@ namespace Tests
 
                     Bin.Call(installers[i], "OnBeforeUninstall", new Hashtable());
                     string name = names[i];
-                    Assert.True(Services.WaitFor(() => Services.Id(name) == 0));
+                    Assert.True(Bin.WaitFor(() => Services.Id(name) == 0));
                 }
             }
             finally

@@ -49,7 +49,7 @@ namespace Tests
                     Assert.Equal("new", File.ReadAllText(notes));
                     Assert.NotEqual(0, Services.Id(Services.Main));
                     Assert.NotEqual(id, Services.Id(Services.Main));
-                    Assert.True(Services.WaitFor(() => Services.Runs("DzKeyLockDotNet[.]exe")));
+                    Assert.True(Bin.WaitFor(() => Services.Runs("DzKeyLockDotNet[.]exe")));
                     Assert.False(File.Exists(xml));
                     Assert.False(File.Exists(xml + ".zip"));
                 }
