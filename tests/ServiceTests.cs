@@ -89,14 +89,25 @@ namespace Tests
                     Assert.False(File.Exists(exe + ".zip"));
                     Assert.NotEqual(0, Services.Id(Services.Update));
                     Assert.NotEqual(id, Services.Id(Services.Update));
+
+                    // a download that cannot be extracted: the update service runs again all the same
+                    id = Services.Id(Services.Update);
+                    File.WriteAllText(Path.Combine(server.Folder, "dzupdate/packages/FixedFolder/67/KeyManager/DzKeyLockDotNetUpdateService.exe.zip"), "not a zip");
+                    File.SetLastWriteTime(exe, DateTime.Now.AddDays(-2));
+                    mark = Bin.Log().Length;
+                    Bin.Call(service, "UpdateService");
+
+                    Assert.True(Services.Started(mark));
+                    Assert.NotEqual(0, Services.Id(Services.Update));
+                    Assert.NotEqual(id, Services.Id(Services.Update));
                 }
                 finally
                 {
                     File.SetLastWriteTime(exe, DateTime.Now);
                     Services.StopAll();
                 }
-                Assert.Equal(2, Bin.Count(server.Requests, "\"HEAD http://update.example/dzupdate/packages/FixedFolder/67/KeyManager/DzKeyLockDotNetUpdateService.exe.zip"));
-                Assert.Equal(1, Bin.Count(server.Requests, "\"GET "));
+                Assert.Equal(3, Bin.Count(server.Requests, "\"HEAD http://update.example/dzupdate/packages/FixedFolder/67/KeyManager/DzKeyLockDotNetUpdateService.exe.zip"));
+                Assert.Equal(2, Bin.Count(server.Requests, "\"GET "));
             }
         }
 
@@ -108,8 +119,12 @@ namespace Tests
             Directory.CreateDirectory(folder);
             File.Copy("/bin/sleep", old);
             Process process = Process.Start(old, "60");
+            // the old server updater's service runs, the old key service is absent
+            string updater = Path.Combine(Bin.Folder, "DzServerUpdaterService.exe");
+            File.Copy(Path.Combine(Bin.Folder, "DzKeyLockDotNetUpdateService.exe"), updater, true);
             try
             {
+                Services.Start("DzServerUpdaterService");
                 // the daily update has been done today
                 typeof(Service.DzKeyLockDotNetService).GetField("_Day", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, DateTime.Now.Day);
                 string report = Report.Receive(() => Bin.Call(new Service.DzKeyLockDotNetService(), "_Timer_Elapsed", null, null));
@@ -119,12 +134,17 @@ namespace Tests
 
                 Assert.True(process.WaitForExit(5000));
                 Assert.False(File.Exists(old));
+                Assert.True(Bin.WaitFor(() => Services.Id("DzServerUpdaterService") == 0));
             }
             finally
             {
                 if (!process.HasExited)
                     process.Kill();
                 Directory.Delete(folder, true);
+                if (Services.Id("DzServerUpdaterService") != 0)
+                    Services.Signal(Services.Id("DzServerUpdaterService"), "TERM");
+                Assert.True(Bin.WaitFor(() => Services.Id("DzServerUpdaterService") == 0));
+                File.Delete(updater);
             }
         }
 

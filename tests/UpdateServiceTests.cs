@@ -52,6 +52,17 @@ namespace Tests
                     Assert.True(Bin.WaitFor(() => Services.Runs("DzKeyLockDotNet[.]exe")));
                     Assert.False(File.Exists(xml));
                     Assert.False(File.Exists(xml + ".zip"));
+
+                    // a newer file that the server lacks: the main service and the window run again all the same
+                    server.PutZip(Manifest, DateTime.Now, "duzonmaria.xml", "<files>" + FileInfo("guide.txt", "MariaKeyManager\\docs", DateTime.Now.AddDays(-1)) + "</files>");
+                    id = Services.Id(Services.Main);
+                    mark = Bin.Log().Length;
+                    Bin.Call(new Update.DzKeyLockDotNetUpdateService(), "Update");
+
+                    Assert.True(Services.Started(mark));
+                    Assert.NotEqual(0, Services.Id(Services.Main));
+                    Assert.NotEqual(id, Services.Id(Services.Main));
+                    Assert.True(Bin.WaitFor(() => Services.Runs("DzKeyLockDotNet[.]exe")));
                 }
                 finally
                 {
@@ -60,7 +71,7 @@ namespace Tests
                     Directory.Delete(Path.GetDirectoryName(notes), true);
                     Services.StopAll();
                 }
-                Assert.Equal(2, Bin.Count(server.Requests, "\"GET http://update.example/dzupdate/duzonmaria/duzonmaria.xml.zip"));
+                Assert.Equal(3, Bin.Count(server.Requests, "\"GET http://update.example/dzupdate/duzonmaria/duzonmaria.xml.zip"));
             }
         }
     }

@@ -75,6 +75,8 @@ namespace Tests
                 _Form.chkShow.Checked = true;
                 _Form.txtKeyMsg.Text = string.Empty;
             });
+            // as under a debugger: a control changed off its own thread throws
+            System.Windows.Forms.Control.CheckForIllegalCrossThreadCalls = true;
             try
             {
                 string logged = Bin.LogOf(() =>
@@ -91,6 +93,7 @@ namespace Tests
             }
             finally
             {
+                System.Windows.Forms.Control.CheckForIllegalCrossThreadCalls = false;
                 File.Delete(node);
                 Ui.Run(() => _Form.chkShow.Checked = false);
             }

@@ -73,6 +73,12 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet {
         /// </summary>
         internal void ReadKeyLock() {
             try {
+                // The device events come on the watcher's thread; the form is changed on its own.
+                if (_Form.InvokeRequired) {
+                    _Form.BeginInvoke(new MethodInvoker(ReadKeyLock));
+                    return;
+                }
+
                 if (!KeyLock.ReadKeyLock()) {
                     string msg = Program._ResourceManager.GetString("DeviceDisconnectMsg");
                     

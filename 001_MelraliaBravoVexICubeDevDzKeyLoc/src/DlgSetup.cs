@@ -231,7 +231,9 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet
             if (!ConnectionTest())
                 return;
 
-            SaveConfig();
+            if (!SaveConfig())
+                return;
+
             DialogResult = DialogResult.OK;
             Close();
         }
@@ -329,6 +331,7 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet
                             break;
                     }
                 }
+                basekey.Close();
             }
             catch (Exception err)
             {
@@ -336,7 +339,7 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet
             }
         }
 
-        private void SaveConfig()
+        private bool SaveConfig()
         {
             try
             {
@@ -386,10 +389,13 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet
                             break;
                     }
                 }
+                basekey.Close();
+                return true;
             }
             catch (Exception err)
             {
                 MessageBox.Show(err.Message);
+                return false;
             }
         }
 

@@ -119,7 +119,7 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet
         }
 
         /// <summary>
-        /// Brings the window up; DeviceControl calls it from its event thread.
+        /// Brings the window up; DeviceControl calls it when the key is gone.
         /// </summary>
         public void ShowMainForm()
         {

@@ -78,8 +78,8 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet {
             try {
                 int nCurrentDay = DateTime.Now.Day;
                 if (!_Day.Equals(nCurrentDay)) {
-                    UpdateService();
                     _Day = nCurrentDay;
+                    UpdateService();
                 }
             } catch {
                 Util.WriteLog("UpdateServie Update failed.");
@@ -145,15 +145,17 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet {
                         }
                     }
 
-                    WebClient myWebClient = new WebClient();
-                    myWebClient.DownloadFile(strUrl, strZipFileFullPath);
-                    ZipLib.ExtractZipFile(strZipFileFullPath, "", strDownLoadPath);
-
-                    // Service Start
-                    if (controller != null) {
-                        if (controller.Status != ServiceControllerStatus.Running) {
-                            controller.Start();
-                            controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(20));
+                    try {
+                        WebClient myWebClient = new WebClient();
+                        myWebClient.DownloadFile(strUrl, strZipFileFullPath);
+                        ZipLib.ExtractZipFile(strZipFileFullPath, "", strDownLoadPath);
+                    } finally {
+                        // Service Start
+                        if (controller != null) {
+                            if (controller.Status != ServiceControllerStatus.Running) {
+                                controller.Start();
+                                controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(20));
+                            }
                         }
                     }
 
@@ -176,21 +178,23 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet {
                 // 기존 키락 서비스 Kill
                 ServiceController sc = new ServiceController("DzKeyLockService");
                 // Service Stop
-                if (sc != null) {
-                    if (sc.Status != ServiceControllerStatus.Stopped) {
-                        sc.Stop();
-                        sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
+                try {
+                    if (sc != null) {
+                        if (sc.Status != ServiceControllerStatus.Stopped) {
+                            sc.Stop();
+                            sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
+                        }
+
+                        System.ServiceProcess.ServiceInstaller si = new System.ServiceProcess.ServiceInstaller();
+
+                        //Setting the Service Context
+                        System.Configuration.Install.InstallContext context = new System.Configuration.Install.InstallContext(null, null);
+                        si.Context = context;
+                        si.ServiceName = "DzKeyLockService";
+
+                        si.Uninstall(null);
                     }
-
-                    System.ServiceProcess.ServiceInstaller si = new System.ServiceProcess.ServiceInstaller();
-
-                    //Setting the Service Context
-                    System.Configuration.Install.InstallContext context = new System.Configuration.Install.InstallContext(null, null);
-                    si.Context = context;
-                    si.ServiceName = "DzKeyLockService";
-
-                    si.Uninstall(null);
-                }
+                } catch {}
 
                 // 서버 업데이터 강제 삭제
                 sc = new ServiceController("DzServerUpdaterService");

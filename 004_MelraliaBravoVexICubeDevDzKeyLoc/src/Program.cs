@@ -170,93 +170,102 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet
                 ServiceController controller = new ServiceController(_ServiceName);
                 bool isStop = false;
 
-                foreach (XmlNode node in list)            
+                try
                 {
-                    string name = node.Attributes["name"].Value;
+                    foreach (XmlNode node in list)            
+                    {
+                        string name = node.Attributes["name"].Value;
 
-                    string path = string.Empty;
-                    string date = string.Empty;
+                        string path = string.Empty;
+                        string date = string.Empty;
 
-                    if (name.Equals(fileXMLFullPath) || name.Equals("DzKeyLockDotNetUpdateService.exe"))
-                        continue;
+                        if (name.Equals("duzonmaria.xml") || name.Equals("DzKeyLockDotNetUpdateService.exe"))
+                            continue;
                 
-                    foreach (XmlNode child in node.ChildNodes)
-                    {
-                        if (child.Name.Equals("path"))
+                        foreach (XmlNode child in node.ChildNodes)
                         {
-                            if (child.InnerText.Contains("\\"))
-                                path = child.InnerText.Substring(child.InnerText.IndexOf("\\") + 1);
-                        }
-                        else if (child.Name.Equals("date"))
-                        {
-                            date = child.InnerText;
-                        }
-                    }
-
-                    string localFilePath    = installPath + (!string.IsNullOrEmpty(path) ? path + "\\" : "") + name;
-                    string localZipFilePath = localFilePath + ".zip";
-                    string zipFilePath      = fileZipFullPath + (!string.IsNullOrEmpty(path) ? path + "/" : "") + name + ".zip";
-
-                    FileInfo info = new FileInfo(localFilePath);
-                    bool isUpdate = false;
-
-                    if (info == null || !info.Exists)
-                    {
-                        isUpdate = true;
-                    }
-                    else
-                    {
-                        if (info.LastWriteTime < Convert.ToDateTime(date))                    
-                            isUpdate = true;
-                    }
-
-                    if (isUpdate)
-                    {
-                        if (!isStop)
-                        {
-                            isStop = true;
-
-                            Util.ProcessKill(_PROCESS_UI);
-                            Util.ProcessKill(_PROCESS_EXE);
-
-                            if (controller != null)
+                            if (child.Name.Equals("path"))
                             {
-                                if (controller.Status != ServiceControllerStatus.Stopped)
-                                {
-                                    controller.Stop();
-                                    controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(20));
-                                }
+                                if (child.InnerText.Contains("\\"))
+                                    path = child.InnerText.Substring(child.InnerText.IndexOf("\\") + 1);
+                            }
+                            else if (child.Name.Equals("date"))
+                            {
+                                date = child.InnerText;
                             }
                         }
 
-                        if (!string.IsNullOrEmpty(path))
+                        string localFilePath    = installPath + (!string.IsNullOrEmpty(path) ? path + "\\" : "") + name;
+                        string localZipFilePath = localFilePath + ".zip";
+                        string zipFilePath      = fileZipFullPath + (!string.IsNullOrEmpty(path) ? path + "/" : "") + name + ".zip";
+
+                        // A file or folder outside the install folder is skipped.
+                        if (!IsInFolder(installPath + path + "\\", installPath) || !IsInFolder(localFilePath, installPath))
+                            continue;
+
+                        FileInfo info = new FileInfo(localFilePath);
+                        bool isUpdate = false;
+
+                        if (info == null || !info.Exists)
                         {
-                            DirectoryInfo dir = new DirectoryInfo(installPath + path);
-                            if (dir == null || !dir.Exists)
-                                dir.Create();
+                            isUpdate = true;
+                        }
+                        else
+                        {
+                            if (info.LastWriteTime < Convert.ToDateTime(date))                    
+                                isUpdate = true;
                         }
 
-                        client.DownloadFile(zipFilePath, localZipFilePath);
-                        ZipLib.ExtractZipFile(localZipFilePath, "", installPath + path);
-
-                        File.Delete(localZipFilePath);
-
-                        Util.WriteLog(string.Format("{0} is Updated.",localFilePath));                    
-                    }                
-                }
-
-                if (isStop)
-                {
-                    if (controller != null)
-                    {
-                        if (controller.Status != ServiceControllerStatus.Running)
+                        if (isUpdate)
                         {
-                            controller.Start();
-                            controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(20));
-                        }
+                            if (!isStop)
+                            {
+                                isStop = true;
+
+                                Util.ProcessKill(_PROCESS_UI);
+                                Util.ProcessKill(_PROCESS_EXE);
+
+                                if (controller != null)
+                                {
+                                    if (controller.Status != ServiceControllerStatus.Stopped)
+                                    {
+                                        controller.Stop();
+                                        controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(20));
+                                    }
+                                }
+                            }
+
+                            if (!string.IsNullOrEmpty(path))
+                            {
+                                DirectoryInfo dir = new DirectoryInfo(installPath + path);
+                                if (dir == null || !dir.Exists)
+                                    dir.Create();
+                            }
+
+                            client.DownloadFile(zipFilePath, localZipFilePath);
+                            ZipLib.ExtractZipFile(localZipFilePath, "", installPath + path);
+
+                            File.Delete(localZipFilePath);
+
+                            Util.WriteLog(string.Format("{0} is Updated.",localFilePath));                    
+                        }                
                     }
+                }
+                finally
+                {
+                    if (isStop)
+                    {
+                        if (controller != null)
+                        {
+                            if (controller.Status != ServiceControllerStatus.Running)
+                            {
+                                controller.Start();
+                                controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(20));
+                            }
+                        }
 
-                    Util.ProcessStart(_PROCESS_UI);
+                        Util.ProcessStart(_PROCESS_UI);
+                    }
                 }
 
                 File.Delete(fileXMLFullPath);
@@ -266,6 +275,14 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet
             {
                 Util.WriteLog(ex.Message);
             }
+        }
+
+        /// <summary>
+        /// Whether the path, once resolved, lies in the folder.
+        /// </summary>
+        private static bool IsInFolder(string path, string folder)
+        {
+            return Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar)).StartsWith(Path.GetFullPath(folder.Replace('\\', Path.DirectorySeparatorChar)), StringComparison.Ordinal);
         }
 
         protected override void Dispose(bool disposing)
