@@ -223,7 +223,7 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet
         private void btnTest_Click(object sender, EventArgs e)
         {
             if (ConnectionTest())
-                MessageBox.Show(Melralia.BravoVex.ICubeDev.DzKeyLockDotNet.Program._ResourceManager.GetString("DBSuccessMsg"), Melralia.BravoVex.ICubeDev.DzKeyLockDotNet.Program._ResourceManager.GetString("ConfirmMsg"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(Program._ResourceManager.GetString("DBSuccessMsg"), Program._ResourceManager.GetString("ConfirmMsg"), MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         private void btnSave_Click(object sender, EventArgs e)
@@ -297,7 +297,7 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet
                         case "server_type":
                             // The value is cast to int, which matches the DWORD that SaveConfig
                             // writes. 1 means MariaDB, and any other number means MSSQL.
-                            cmbProvider.SelectedItem = ((int)value).Equals(1) ? DBConnection.Provider.MariaDB.ToString() : DBConnection.Provider.MSSQL.ToString();
+                            cmbProvider.SelectedItem = ((int)value).Equals((int)DBConnection.Provider.MariaDB) ? DBConnection.Provider.MariaDB.ToString() : DBConnection.Provider.MSSQL.ToString();
                             break;
                         case "server":
                             string server = (string)value;
@@ -362,7 +362,7 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet
                     switch (key)
                     {
                         case "server_type":
-                            basekey.SetValue(key, cmbProvider.SelectedItem.ToString().Equals(DBConnection.Provider.MariaDB.ToString()) ? 1 : 0);
+                            basekey.SetValue(key, cmbProvider.SelectedItem.ToString().Equals(DBConnection.Provider.MariaDB.ToString()) ? (int)DBConnection.Provider.MariaDB : (int)DBConnection.Provider.MSSQL);
                             break;
                         case "server":
                             string server = txtServer.Text;
@@ -410,7 +410,7 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet
             // shows a prompt and skips the connection attempt.
             if (string.IsNullOrEmpty(txtServer.Text) || string.IsNullOrEmpty(txtPort.Text) || string.IsNullOrEmpty(txtDBName.Text) || string.IsNullOrEmpty(txtID.Text) || string.IsNullOrEmpty(txtPass.Text) || cmbProvider.SelectedItem == null || string.IsNullOrEmpty(cmbProvider.SelectedItem.ToString()))
             {
-                MessageBox.Show(Melralia.BravoVex.ICubeDev.DzKeyLockDotNet.Program._ResourceManager.GetString("DBInfoEnterMsg"), Melralia.BravoVex.ICubeDev.DzKeyLockDotNet.Program._ResourceManager.GetString("ConfirmMsg"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(Program._ResourceManager.GetString("DBInfoEnterMsg"), Program._ResourceManager.GetString("ConfirmMsg"), MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return false;
             }
             else
