@@ -114,15 +114,10 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet
                 // the token is built from.
                 if (dt == null || dt.Rows.Count <= 0)
                 {
-                    bool bRet = false;
-
-                    if (bRet == false)
-                    {
-                        _Message.AppendLine(string.Format("[RESULT] KEY"));
-                        _Message.AppendLine(string.Format("[DB] {0}", _ResourceManager.GetString("FailDBSelectMsg")));
-                        Util.SendMessage(_Message.ToString());
-                        return;
-                    }
+                    _Message.AppendLine(string.Format("[RESULT] KEY"));
+                    _Message.AppendLine(string.Format("[DB] {0}", _ResourceManager.GetString("FailDBSelectMsg")));
+                    Util.SendMessage(_Message.ToString());
+                    return;
                 }
 
                 StringBuilder encryptResult = new StringBuilder(_ENCRYPT_MAX_LENGTH);
