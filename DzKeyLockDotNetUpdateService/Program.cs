@@ -91,7 +91,7 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet
 
     public class DzKeyLockDotNetUpdateService : ServiceBase
     {
-        private readonly string _ServiceName = "DzKeyLockDotNetService";
+        private readonly string _MainServiceName = "DzKeyLockDotNetService";
 
         private static System.Timers.Timer _Timer = null;
         private static int _TimerDays = 1;
@@ -167,7 +167,7 @@ namespace Melralia.BravoVex.ICubeDev.DzKeyLockDotNet
                 doc.Load(fileXMLFullPath);
 
                 XmlNodeList list = doc.GetElementsByTagName("fileinfo");
-                ServiceController controller = new ServiceController(_ServiceName);
+                ServiceController controller = new ServiceController(_MainServiceName);
                 bool isStop = false;
 
                 try
