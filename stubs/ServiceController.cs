@@ -1,7 +1,8 @@
 // Stand-in for the Windows service control manager's client (System.ServiceProcess.ServiceController),
 // compiled into the services on machines that lack that manager: only the members that they call.
 // A service named N is N.exe in this program's folder running under mono-service, which keeps the
-// process id in its default lock file, <temp>/N.exe.lock, while the service runs.
+// process id in its default lock file, <temp>/N.exe.lock, while the service runs. It is running once
+// it takes SIGTERM: mono-service sets its signal handlers only after the service's OnStart.
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -43,9 +44,32 @@ namespace System.ServiceProcess
             }
         }
 
+        /// <summary>
+        /// Whether the process has its handler for SIGTERM set, from the caught signals in /proc.
+        /// </summary>
+        private static bool TakesStop(int id)
+        {
+            try
+            {
+                foreach (string line in File.ReadAllLines(string.Format("/proc/{0}/status", id)))
+                {
+                    if (line.StartsWith("SigCgt:"))
+                        return (Convert.ToUInt64(line.Substring(7).Trim(), 16) >> (SIGTERM - 1) & 1) == 1;
+                }
+            }
+            catch (IOException)
+            {
+            }
+            return false;
+        }
+
         public ServiceControllerStatus Status
         {
-            get { return ProcessId != 0 ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped; }
+            get
+            {
+                int id = ProcessId;
+                return id == 0 ? ServiceControllerStatus.Stopped : TakesStop(id) ? ServiceControllerStatus.Running : ServiceControllerStatus.StartPending;
+            }
         }
 
         public void Start()

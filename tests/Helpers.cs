@@ -2,6 +2,7 @@ extern alias keycheck;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -139,15 +140,32 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// Whether the process has its handler for SIGTERM set; mono-service sets its handlers only
+        /// after the service's OnStart, and a signal before then ends the service with its lock file left.
+        /// </summary>
+        public static bool TakesSignals(int id)
+        {
+            try
+            {
+                string caught = File.ReadAllLines(string.Format("/proc/{0}/status", id)).Single(line => line.StartsWith("SigCgt:"));
+                return (Convert.ToUInt64(caught.Substring(7).Trim(), 16) >> (15 - 1) & 1) == 1;
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        }
+
         public static void Signal(int id, string signal)
         {
+            Bin.WaitFor(() => TakesSignals(id));
             using (Process kill = Process.Start("kill", string.Format("-{0} {1}", signal, id)))
                 kill.WaitForExit();
         }
 
         /// <summary>
-        /// Whether a service logs its start after the log's mark; mono-service writes the lock file
-        /// before it takes signals, and a signal before then ends the service with its lock file left.
+        /// Whether a service logs its start after the log's mark.
         /// </summary>
         public static bool Started(int mark)
         {
@@ -160,6 +178,7 @@ namespace Tests
             using (Process launcher = Bin.Start("mono-service", string.Format("-d:{0} {1}.exe", Bin.Folder, name)))
                 launcher.WaitForExit();
             Assert.True(Started(mark));
+            Assert.True(Bin.WaitFor(() => TakesSignals(Id(name))));
             return Id(name);
         }
 
