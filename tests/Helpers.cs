@@ -1,8 +1,8 @@
 extern alias keycheck;
+extern alias service;
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -141,20 +141,13 @@ namespace Tests
         }
 
         /// <summary>
-        /// Whether the process has its handler for SIGTERM set; mono-service sets its handlers only
-        /// after the service's OnStart, and a signal before then ends the service with its lock file left.
+        /// Whether the process has its handler for SIGTERM set, as the services' ServiceController reads it;
+        /// mono-service sets its handlers only after the service's OnStart, and a signal before then ends
+        /// the service with its lock file left.
         /// </summary>
         public static bool TakesSignals(int id)
         {
-            try
-            {
-                string caught = File.ReadAllLines(string.Format("/proc/{0}/status", id)).Single(line => line.StartsWith("SigCgt:"));
-                return (Convert.ToUInt64(caught.Substring(7).Trim(), 16) >> (15 - 1) & 1) == 1;
-            }
-            catch (IOException)
-            {
-                return false;
-            }
+            return (bool)Bin.Call(typeof(service::Melralia.BravoVex.ICubeDev.DzKeyLockDotNet.DzKeyLockDotNetService).Assembly.GetType("System.ServiceProcess.ServiceController"), "TakesStop", id);
         }
 
         public static void Signal(int id, string signal)
